@@ -87,13 +87,13 @@ namespace Framework.Decorator
             catch (DbUpdateException e)
             {
                 Logger.Fatal(e.ToString());
-                var temp = e.ToString().ToLower();
+                var errorText = e.ToString().ToLower();
                 // Only the first entry whose key occurs in the lowercased exception text is used,
                 // and its value is sent as the reply body without change. Keys therefore have to
                 // be lowercase to match. With no entries, every update error is rethrown.
                 foreach (var checker in KeyCheckers)
                 {
-                    if (temp.Contains(checker.Key))
+                    if (errorText.Contains(checker.Key))
                     {
                         throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                         {
